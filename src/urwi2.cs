@@ -6,9 +6,9 @@ using System.ComponentModel;
 namespace RALSABEX
 {
     /// <summary>
-    /// Thin wrapper over the native reader library; each instance opens the reader on construction
-    /// and closes it on finalization, so keep one instance alive for as long as the reader is in
-    /// use.
+    /// Thin wrapper over the native reader library; each instance opens the reader on construction,
+    /// and the last instance to be finalized closes it, so keep one instance alive for as long as
+    /// the reader is in use.
     /// </summary>
     public class URWI2
     {
@@ -118,21 +118,34 @@ namespace RALSABEX
         #region コンストラクタ
 
         /// <summary>
+        /// The reader is one per process: instances not yet finalized, counted under InstancesLock
+        /// </summary>
+        static int Instances;
+        static readonly object InstancesLock = new object();
+
+        /// <summary>
         /// The status from Initialize is discarded, so a reader that failed to open only shows up
         /// as errors from later commands.
         /// </summary>
         public URWI2()
         {
-            Initialize();
+            lock (InstancesLock)
+            {
+                Instances++;
+                Initialize();
+            }
         }
 
         /// <summary>
-        /// Runs on the finalizer thread at an unpredictable time; a second instance that is
-        /// collected would close the reader that another instance is still using.
+        /// Runs on the finalizer thread at an unpredictable time; closes the reader only when no
+        /// other instance is left to use it.
         /// </summary>
         ~URWI2()
         {
-            Terminate();
+            lock (InstancesLock)
+            {
+                if (--Instances == 0) Terminate();
+            }
         }
 
         #endregion

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Xunit;
 
@@ -33,21 +34,22 @@ namespace RALSABEX
         Byte[] resp;
 
         /// <summary>
-        /// Opens the reader afresh on the field file. The finalizer of a URWI2 closes the reader,
-        /// so it is suppressed: an earlier test's instance must not close this test's reader.
+        /// Opens the reader afresh on the field file.
         /// </summary>
         public URWI2Tests()
         {
             File.WriteAllText(FieldFile, "E004010000000001 8 4\nE004010000000002 8 4\nE007000000000003 4 8\n");
             setenv("URWI2USB_FIELD", FieldFile, 1);
-            reader = Open();
+            reader = new URWI2();
         }
 
-        static URWI2 Open()
+        /// <summary>
+        /// A second instance, left for the garbage collector
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void OpenAndDrop()
         {
-            URWI2 opened = new URWI2();
-            GC.SuppressFinalize(opened);
-            return opened;
+            new URWI2();
         }
 
         static Byte[] Bytes(params Byte[][] parts)
@@ -60,9 +62,14 @@ namespace RALSABEX
         public void ReadVer_GivesVersionText_OrErrorCodeWithoutReader()
         {
             Assert.Equal("urwi2usb stand-in 1.00", reader.ReadVer());
+            // Another instance that is finalized leaves the reader open for this one.
+            OpenAndDrop();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal("urwi2usb stand-in 1.00", reader.ReadVer());
 
             setenv("URWI2USB_FIELD", Path.Combine(AppContext.BaseDirectory, "no-such-field.txt"), 1);
-            Assert.Equal("ERROR_CODE=-111", Open().ReadVer());
+            Assert.Equal("ERROR_CODE=-111", new URWI2().ReadVer());
         }
 
         [Fact]
@@ -265,7 +272,7 @@ namespace RALSABEX
             Assert.Equal("ICカード・タグ応答無し", Description(status));
 
             setenv("URWI2USB_FIELD", Path.Combine(AppContext.BaseDirectory, "no-such-field.txt"), 1);
-            URWI2 closed = Open();
+            URWI2 closed = new URWI2();
             Assert.Equal((int)URWI2.URWI2Status.ERR_COMM_PIPE, closed.Inventory(0x00, 0, 0, null, out resp));
             Assert.Null(resp);
             for (int code = -113; code <= -110; code++)
