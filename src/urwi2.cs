@@ -158,8 +158,7 @@ namespace RALSABEX
         /// <returns></returns>
         int Initialize()
         {
-            int StatCode = UI2_Initialize();
-            return StatCode;
+            return UI2_Initialize();
         }
 
         /// <summary>
@@ -237,8 +236,7 @@ namespace RALSABEX
         /// </summary>
         public int StayQuiet(Byte flag, Byte[] uid)
         {
-            int nRet = UI2_StayQuiet(flag, uid);
-            return nRet;
+            return UI2_StayQuiet(flag, uid);
         }
 
         /// <summary>
