@@ -510,10 +510,7 @@ namespace RALSABEX
         {
             int nRet = 0;
             Resp = null;
-            // The reply comes from the reader's receive buffer after the call returns, not through
-            // this argument: Resp is still null here, so the native call gets a null reply pointer
-            // exactly like the other commands.
-            nRet = UI2_Control(io, Resp);
+            nRet = UI2_Control(io, null);
             if (nRet == (int)URWI2Status.I2_NO_ERR)
             {
                 int Len;
